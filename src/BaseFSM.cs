@@ -66,8 +66,8 @@ namespace FenleVo.Generic
 			{
 				throw new ArgumentException ("Parameter type ["+typeof(TStatesEnum).Name+"] must be an enum.");
 			}
-			// Blocks changes from inside a state's awake: after any change both the start flag and
-			// frame count are zero until update runs. Only the very first change is exempt.
+			// Blocks changes from inside a state's awake: both the start flag and frame count are
+			// reset before awake and stay zero until update runs. Only the very first change is exempt.
 			if (_stateStartCalled == false && _frameCount == 0 && !_stateChangeFirstTime) 
 			{
 				throw new Exception ("Sate cannot be changed in awake, states can only change on start and update of state class");
@@ -90,15 +90,14 @@ namespace FenleVo.Generic
 			{
 				throw new NullReferenceException ("State cannot be null!");
 			}
+			// Reset before awake, so awake cannot change the state, and start runs on the second
+			// update following this change, not the first.
+			_stateStartCalled								= false;
+			_frameCount										= 0;
 			//start front end class
 			_stateClass.awake ();
 			// Observers are notified after awake, so they see the new state already initialised.
 			_observersNotify(_parseEnum(_stateCurrent),_parseEnum(statePrevious));
-
-			// Reset after awake, so start runs on the second update following this change, not the
-			// first.
-			_stateStartCalled								= false;
-			_frameCount										= 0;
 		}
 		abstract protected BaseFSMState<TModel,TController,TStatesEnum>	_stateChange(TStatesEnum stateCurrent, TStatesEnum statePrevious);
 		protected 	static TStatesEnum 									_parseEnum(string value)

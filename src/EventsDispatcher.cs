@@ -59,9 +59,7 @@ namespace FenleVo.Generic
 			_eventDispatchers.Add (newEventDispatcher.id, newEventDispatcher);
 
 			_logStatic ("----["+typeof(EventsDispatcher).Name+"]----");
-			// The logged count adds one to a list that already includes the new dispatcher, so it
-			// reads one higher than eventDispatchersCount.
-			_logStatic ("Created new ["+typeof(EventsDispatcher).Name+"] of ID ["+newEventDispatcher.id+"] total count is ["+(_eventDispatchers.Count + 1)+"]");
+			_logStatic ("Created new ["+typeof(EventsDispatcher).Name+"] of ID ["+newEventDispatcher.id+"] total count is ["+_eventDispatchers.Count+"]");
 
 			_eventDispatcherIDInc++;
 
