@@ -127,7 +127,10 @@ namespace FenleVo.Generic
 					//call start from state class
 					_stateClass.start ();
 				}
-				_frameCount++;
+				else
+				{
+					_frameCount++;
+				}
 			} 
 			else
 			{

@@ -25,7 +25,7 @@ namespace FenleVo.Generic.Tests
 	{
 		protected override BaseFSMState<GaitModel,Walker,Gait> _stateChange(Gait stateCurrent, Gait statePrevious)	{ return new GaitState (this, stateCurrent, statePrevious); }
 	}
-	// Idle changes to Walk from update, Walk to Run from start, Run to Idle from update; Run's awake is refused a change.
+	// Idle changes to Walk from update, Walk to Run from start, Run to Idle from update; each awake is refused a change.
 	public class GaitState : BaseFSMState<GaitModel,Walker,Gait>
 	{
 		private Gait _state;
@@ -34,7 +34,7 @@ namespace FenleVo.Generic.Tests
 		public override void awake()
 		{
 			_call ("awake");
-			if (_state == Gait.Run)		Assert.Throws<Exception> (() => controller.stateChange (Gait.Idle));
+			Assert.Throws<Exception> (() => controller.stateChange (Gait.Idle));
 		}
 		public override void start()		{ _call ("start"); if (_state == Gait.Walk) controller.stateChange (Gait.Run); }
 		public override void update()		{ _call ("update"); if (_state != Gait.Walk) controller.stateChange (_state == Gait.Idle ? Gait.Walk : Gait.Idle); }
@@ -172,6 +172,7 @@ namespace FenleVo.Generic.Tests
 			walker.update ();
 			walker.update ();
 			walker.observersRemove (observer);
+			walker.update ();
 			walker.update ();
 			walker.update ();
 			Assert.Equal (Gait.Idle, walker.stateCurrent);
