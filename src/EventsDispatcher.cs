@@ -220,19 +220,19 @@ namespace FenleVo.Generic
 			// throws.
 			foreach (var kvp in _events) 
 			{
-				bool addKey	= false;
+				bool keepKey	= false;
 				foreach (string dontRemoveKey in _eventsPemanent) 
 				{
 					if (kvp.Key == dontRemoveKey)
 					{
-						addKey = true;
+						keepKey = true;
 						break;
 					}
 				}
 
 				// With removePemanentEvents false, only types never marked permanent are dropped;
 				// the permanent list itself is left untouched.
-				if (addKey == false || removePemanentEvents == true) 
+				if (keepKey == false || removePemanentEvents == true) 
 				{
 					keysToRemove.Add (kvp.Key);
 				}
