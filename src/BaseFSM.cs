@@ -83,7 +83,7 @@ namespace FenleVo.Generic
 				_stateClass 	= null;
 			}
 	
-			string 	statePrevious 			= _stateCurrent.ToString();
+			string 	statePrevious 			= _stateCurrent;
 			_stateCurrent 					= state.ToString();
 			_stateClass 					= _stateChange (_parseEnum(_stateCurrent),_parseEnum(statePrevious));
 			if (_stateClass == null)

@@ -44,8 +44,7 @@ namespace FenleVo.Generic
 			if(_events.ContainsKey(eventData.eventType) == false)	{	throw new Exception ("["+typeof(EventsDispatcher).Name+"] of ID ["+this.id+"] does not have eventType ["+typeof(TEventData).Name+"]");	}
 			// An entry can hold null (see _listenerAddErrorCheck), which would throw here rather
 			// than return zero.
-			int count           		= _events[eventData.eventType].GetInvocationList ().Length;
-			return count;
+			return _events[eventData.eventType].GetInvocationList ().Length;
 		}
 		//static methods-
 		public static EventsDispatcher eventsDispatcherCreate ( string name )
